@@ -143,9 +143,9 @@ public static class PngWriter
         for (int i = 4; i < line.Length; i += 4 * step)
         {
             // Bytes are read as signed, so a wrapped difference of 255 counts as 1, like a
-            // difference of -1.
-            sub += Math.Abs((sbyte)line[i]);
-            up += Math.Abs((sbyte)(line[i] - PaethPredictor(line[i - 4], previous[i], previous[i - 4])));
+            // difference of -1. They are widened to int first, so that 128 scores 128.
+            sub += Math.Abs((int)(sbyte)line[i]);
+            up += Math.Abs((int)(sbyte)(line[i] - PaethPredictor(line[i - 4], previous[i], previous[i - 4])));
         }
         // Paeth wins only when it is strictly better.
         return up < sub ? 4 : 0;
