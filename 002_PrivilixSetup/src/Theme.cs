@@ -1,0 +1,21 @@
+using System.Windows.Media;
+using BelviRa.Capture.Annotations;
+
+namespace Privilix.Setup;
+
+/// <summary>The setup's colours, read from the same hex the capture library uses.</summary>
+internal static class Theme
+{
+    /// <summary>The teal accent, for drawing on white.</summary>
+    public static readonly Color Accent = C(Argb.ToHex(Argb.Teal));
+
+    /// <summary>A lighter teal, for drawing on the dark desktop.</summary>
+    public static readonly Color AccentOnDark = C("#2DD4BF");
+
+    /// <summary>A colour from "#RRGGBB".</summary>
+    public static Color C(string hex)
+    {
+        uint argb = Argb.FromHex(hex);
+        return Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb);
+    }
+}
