@@ -47,8 +47,8 @@ public class RawImageTests
         image.SetPixel(3, 1, Argb.Maroon);
         var large = image.Resize(9, 5);
         Assert.Equal((Black, White, Argb.Maroon), (large.GetPixel(0, 0), large.GetPixel(8, 0), large.GetPixel(8, 4)));
-        Assert.Equal((4, 2), (image.Thumbnail(100, 100).Width, image.Thumbnail(100, 100).Height));
-        Assert.Equal((2, 1), (image.Thumbnail(2, 100).Width, image.Thumbnail(2, 100).Height));
+        Assert.Equal(new RectI(0, 0, 4, 2), image.Thumbnail(100, 100).Bounds);
+        Assert.Equal(new RectI(0, 0, 2, 1), image.Thumbnail(2, 100).Bounds);
     }
 
     [Fact]
