@@ -78,8 +78,6 @@ public sealed class Stitcher
     public StitchOutcome Add(RawImage frame)
     {
         ArgumentNullException.ThrowIfNull(frame, nameof(frame));
-        // Counts every frame offered, including the ones returned as NoMatch or NothingNew.
-        Frames++;
         // A finished result is split back into parts first, so adding after Result continues the
         // same image.
         Reopen();
@@ -89,6 +87,7 @@ public sealed class Stitcher
             // footer is known.
             AddPart(frame);
             _last = new Hashed(frame);
+            Frames++;
             return StitchOutcome.Appended;
         }
         // A resized window cannot be matched row for row, so such a frame counts as a miss and
@@ -155,6 +154,7 @@ public sealed class Stitcher
         // never accumulates.
         _last = next;
         _misses = 0;
+        Frames++;
         return StitchOutcome.Appended;
     }
 
