@@ -13,9 +13,9 @@ namespace Privilix.Setup;
 internal static class Fx
 {
     public static readonly Color White = Colors.White;
-    public static readonly Color Indigo = Theme.C(Argb.ToHex(Argb.Indigo));
-    public static readonly Color Maroon = Theme.C(Argb.ToHex(Argb.Maroon));
-    public static readonly Color Green = Theme.C(Argb.ToHex(Argb.Green));
+    public static readonly Color Indigo = Theme.C(Argb.Indigo);
+    public static readonly Color Maroon = Theme.C(Argb.Maroon);
+    public static readonly Color Green = Theme.C(Argb.Green);
     public static readonly Color GreenBright = Theme.C("#22C55E");
 
     public static SolidColorBrush B(Color color, double opacity) => new(color) { Opacity = opacity };
