@@ -2,7 +2,7 @@
 // saves it as the next PNG of a series in FOLDER, and, when XGCAPTURE_SHARE_URL names a share
 // service, shares it and takes it down again.
 //
-//     dotnet run --project 001_BelviRaCapture/example -- FOLDER
+//     dotnet run --project examples/BelviRa.Capture.Example -- FOLDER
 using BelviRa.Capture;
 using BelviRa.Capture.Annotations;
 
