@@ -77,7 +77,7 @@ public sealed class Stitcher
 
     public StitchOutcome Add(RawImage frame)
     {
-        ArgumentNullException.ThrowIfNull(frame, nameof(frame));
+        ArgumentNullException.ThrowIfNull(frame);
         // A finished result is split back into parts first, so adding after Result continues the
         // same image.
         Reopen();
@@ -118,21 +118,21 @@ public sealed class Stitcher
             top = _fixedTop;
             bottom = _fixedBottom;
         }
-        int newTop = top, newBottom = height - bottom;
+        int newBottom = height - bottom;
         // Less than twice the overlap in the scrolling region leaves no room for a shift of at
         // least MinOverlap.
-        if (newBottom - newTop < MinOverlap * 2)
+        if (newBottom - top < MinOverlap * 2)
         {
             _misses++;
             return StitchOutcome.NoMatch;
         }
-        if (Unscrolled(_last, next, newTop, newBottom))
+        if (Unscrolled(_last, next, top, newBottom))
         {
             return StitchOutcome.NothingNew;
         }
         // The shift is the number of new rows at the bottom; for example a 600-row region that
         // overlaps the old one by 560 rows gives 40.
-        int shift = FindShift(_last, next, newTop, newBottom);
+        int shift = FindShift(_last, next, top, newBottom);
         if (shift <= 0)
         {
             _misses++;
@@ -254,7 +254,7 @@ public sealed class Stitcher
     }
     private static int BandCap(int height) => height / 3;
 
-    // MARK: - Scanning
+    // --- Scanning -------------------------------------------------------------------------------
 
     private static (int Top, int Bottom) RoughBands(Hashed old, Hashed next)
     {
@@ -439,7 +439,7 @@ public sealed class Stitcher
         // Rows changed in many strips are tolerated only a few times.
         int budget = Math.Max(2, probes / 40);
         // How many strips may differ, in one row and in all of them together.
-        int never = Math.Max(1, next.StripCount * 3 / 16);
+        int maxStrips = Math.Max(1, next.StripCount * 3 / 16);
         int bursts = 0;
         uint merged = 0;
         for (int i = 0; i < count; i += step)
@@ -451,7 +451,7 @@ public sealed class Stitcher
                 continue;
             }
             uint difference = Hashed.StripDifference(old, ya, next, yb);
-            if (BitOperations.PopCount(difference) > never)
+            if (BitOperations.PopCount(difference) > maxStrips)
             {
                 if (++bursts > budget)
                 {
@@ -460,7 +460,7 @@ public sealed class Stitcher
                 continue;
             }
             merged |= difference;
-            if (BitOperations.PopCount(merged) > never)
+            if (BitOperations.PopCount(merged) > maxStrips)
             {
                 return false;
             }
@@ -469,17 +469,17 @@ public sealed class Stitcher
         // at least as much as inside them.
         uint[] detail = next.Detail;
         // Counts detail edges outside and inside the changed strips.
-        long fresh = 0, old1 = 0;
+        long fresh = 0, inside = 0;
         for (int i = 0; i < count; i += step)
         {
             uint mask = detail[newStart + i];
             fresh += BitOperations.PopCount(mask & ~merged);
-            old1 += BitOperations.PopCount(mask & merged);
+            inside += BitOperations.PopCount(mask & merged);
         }
         // Lowers the detail needed as fewer rows are sampled: 16 at step 1, 4 at step 4.
         int need = Math.Max(2, 16 / step);
         // A blank or uniform overlap would match at any shift, so it is refused.
-        return fresh >= need && fresh * 2 >= old1;
+        return fresh >= need && fresh * 2 >= inside;
     }
 
     private static bool Matches(ulong[] a, ulong[] b, int aStart, int bStart, int count, int step)
@@ -500,7 +500,7 @@ public sealed class Stitcher
     /// </summary>
     internal sealed class Hashed
     {
-        private const int Columns = 16;
+        private const int Columns = RawImage.Strips;
 
         public Hashed(RawImage image)
         {
