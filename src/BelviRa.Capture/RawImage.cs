@@ -488,7 +488,7 @@ public sealed class RawImage
 
         // The work is split into blocks of 64 rows. Each block writes disjoint entries of rows and
         // strips, so no two blocks touch the same memory.
-        System.Threading.Tasks.Parallel.For(0, (Height + Block - 1) / Block, b =>
+        Parallel.For(0, (Height + Block - 1) / Block, b =>
         {
             for (int y = b * Block, stop = Math.Min(Height, y + Block); y < stop; y++)
                 rows[y] = HashRow(Row(y), stripBytes, strips is null ? default : strips.AsSpan(y * Strips, Strips));
@@ -530,7 +530,7 @@ public sealed class RawImage
 
         if (words.Length >= 4)
         {
-            ulong v1 = 0x60EA27EEADC0B5D6, v2 = Prime2, v3 = 0, v4 = 7046029288634856825;
+            ulong v1 = unchecked(Prime1 + Prime2), v2 = Prime2, v3 = 0, v4 = unchecked(0 - Prime1);
             for (; i + 4 <= words.Length; i += 4)
             {
                 v1 = Round(v1, words[i]); v2 = Round(v2, words[i + 1]);
