@@ -29,16 +29,7 @@ public sealed class AnnotationDocument
     public void Add(Annotation mark)
     {
         ArgumentNullException.ThrowIfNull(mark);
-        // Commit pushes the current state, so the copy keeps the same Crop while Items is
-        // replaced.
-        var original = _state with { };
-
-        var arr = _state.Items;
-        int i = 0; var items = new Annotation[1 + arr.Length];
-        var span = new ReadOnlySpan<Annotation>(arr);
-        span.CopyTo(new Span<Annotation>(items).Slice(i, span.Length)); i += span.Length;
-        items[i] = mark;
-        Commit(original with { Items = items });
+        Commit(_state with { Items = [.. _state.Items, mark] });
     }
 
     /// <summary>Replaces one annotation in place.</summary>
