@@ -215,7 +215,7 @@ public static class PngWriter
             {
                 uint c = table[(t - 1) * 256 + n];
                 // Table t gives the CRC effect of a byte followed by t zero bytes.
-                table[t * 256 + n] = (uint)((c >> 8) ^ table[c & 0xff]);
+                table[t * 256 + n] = (c >> 8) ^ table[c & 0xff];
             }
         return table;
     }

@@ -133,8 +133,8 @@ namespace BelviRa.Capture
             }
 
             return FromEdges(
-                (long)Math.Min(X, other.X),
-                (long)Math.Min(Y, other.Y),
+                Math.Min(X, other.X),
+                Math.Min(Y, other.Y),
                 Math.Max(RightEdge, other.RightEdge),
                 Math.Max(BottomEdge, other.BottomEdge));
         }

@@ -99,7 +99,7 @@ namespace BelviRa.Capture
                 {
                     // The title is limited before sending; a null, empty or whitespace title sends
                     // no title field.
-                    form.Add(new StringContent(LimitTitle(title!)), "title");
+                    form.Add(new StringContent(LimitTitle(title)), "title");
                 }
 
                 using HttpResponseMessage response = await _http.PostAsync(
@@ -276,11 +276,11 @@ namespace BelviRa.Capture
                 _activity = activity;
             }
 
-            protected override Task SerializeToStreamAsync(Stream stream, System.Net.TransportContext? context) =>
+            protected override Task SerializeToStreamAsync(Stream stream, TransportContext? context) =>
                 SerializeToStreamAsync(stream, context, CancellationToken.None);
 
             protected override async Task SerializeToStreamAsync(
-                Stream stream, System.Net.TransportContext? context, CancellationToken cancellationToken)
+                Stream stream, TransportContext? context, CancellationToken cancellationToken)
             {
                 const int Chunk = 64 * 1024;
                 int offset = 0;

@@ -345,8 +345,7 @@ internal sealed class MsiRun
         Progress?.Invoke(_shown, step ?? "");
     }
 
-    private static readonly System.Text.RegularExpressions.Regex Fields =
-        new(@"(\d+):\s+(-?\d+)", System.Text.RegularExpressions.RegexOptions.Compiled);
+    private static readonly Regex Fields = new(@"(\d+):\s+(-?\d+)", RegexOptions.Compiled);
 
     /// <summary>
     /// An action to something people can read: a plain name for the actions that matter, otherwise
