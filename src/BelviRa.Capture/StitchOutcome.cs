@@ -1,14 +1,14 @@
 namespace BelviRa.Capture;
 
-/// <summary>StitchOutcome.</summary>
+/// <summary>What <see cref="Stitcher.Add"/> did with a frame.</summary>
 public enum StitchOutcome
 {
-    /// <summary>Appended.</summary>
+    /// <summary>Its new rows were added to the image.</summary>
     Appended = 0,
 
-    /// <summary>NothingNew.</summary>
+    /// <summary>Nothing had scrolled, so nothing was added; this is not a miss.</summary>
     NothingNew = 1,
 
-    /// <summary>NoMatch.</summary>
+    /// <summary>It could not be placed, and counts as a miss.</summary>
     NoMatch = 2,
 }
