@@ -249,11 +249,10 @@ namespace Privilix.Setup
                 ($"M {L},0 L {L},{L} L 0,{L}", cx + cw - L, cy + ch - L, 1.0, 1.0),
             })
             {
-                var stroke = Theme.AccentOnDark;
                 var seg = new Shapes.Path
                 {
                     Data = Geometry.Parse(data),
-                    Stroke = B(stroke, 1), StrokeThickness = 5,
+                    Stroke = B(Theme.AccentOnDark, 1), StrokeThickness = 5,
                     StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round, StrokeLineJoin = PenLineJoin.Round
                 };
                 Add(seg, bx, by);

@@ -365,7 +365,7 @@ internal sealed class MsiRun
         var key = dot > 0 ? raw.Substring(0, dot) : raw;
         var doing = dot > 0 ? raw.Substring(dot + 1).Trim() : "";
 
-        var resource = key switch
+        var plain = key switch
         {
             "AppSearch" or "FindRelatedProducts" or "CostInitialize" or "FileCost" or "CostFinalize"
                 or "LaunchConditions" or "InstallValidate" => "Checking this PC",
@@ -384,7 +384,7 @@ internal sealed class MsiRun
             _ => null,
         };
 
-        if (resource is not null) return resource;
+        if (plain is not null) return plain;
 
         // Any other action shows the installer's own description of it, where there is one.
         return doing.Length > 0 ? char.ToUpperInvariant(doing[0]) + doing.Substring(1).TrimEnd('.') : "";

@@ -181,7 +181,7 @@ internal sealed class Payload
         int peOffset = reader.ReadInt32();
         // 24 covers the 4-byte "PE\0\0" and the 20-byte file header, and 2 the optional-header
         // magic.
-        if (peOffset <= 0 || peOffset + TrailerSize + 2 > file.Length) return null;
+        if (peOffset <= 0 || peOffset + 24 + 2 > file.Length) return null;
 
         file.Seek(peOffset, SeekOrigin.Begin);
         if (reader.ReadUInt32() != 0x00004550) return null; // "PE\0\0"
