@@ -3,7 +3,7 @@ using BelviRa.Capture.Annotations;
 
 namespace Privilix.Setup;
 
-/// <summary>The setup's colours, read from the same hex the capture library uses.</summary>
+/// <summary>The setup's colours, some of them the capture library's own.</summary>
 internal static class Theme
 {
     /// <summary>The teal accent, for drawing on white.</summary>
