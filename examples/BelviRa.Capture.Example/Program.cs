@@ -14,7 +14,7 @@ const int Width = 320, Header = 36, View = 240, Footer = 24;
 var page = new RawImage(Width, 700);
 var random = new Random(1);
 for (int y = 0; y < page.Height; y++)
-    page.Fill(new RectI(0, y, Width, 1), 0xFFFFFFFF - (uint)(y / 256 << 16 | y / 16 % 16 << 8 | y % 16));
+    page.Fill(new RectI(0, y, Width, 1), Argb.White - (uint)(y / 256 << 16 | y / 16 % 16 << 8 | y % 16));
 for (int top = 12; top < page.Height - 8; top += 20)
     page.Fill(new RectI(16, top, random.Next(60, Width - 32), 8), Argb.Black);
 

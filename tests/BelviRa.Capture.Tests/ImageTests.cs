@@ -6,7 +6,7 @@ namespace BelviRa.Capture.Tests;
 
 public class RawImageTests
 {
-    private const uint Black = 0xFF000000, White = 0xFFFFFFFF;
+    private const uint Black = 0xFF000000, White = Argb.White;
 
     /// <summary>Black on the left half, white on the right.</summary>
     private static RawImage Halves(int width, int height)

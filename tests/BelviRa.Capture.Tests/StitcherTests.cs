@@ -1,4 +1,5 @@
 using BelviRa.Capture;
+using BelviRa.Capture.Annotations;
 using Xunit;
 
 namespace BelviRa.Capture.Tests;
@@ -21,11 +22,11 @@ public class StitcherTests
     private static RawImage Frame(int offset)
     {
         var frame = new RawImage(Width, Header + View + Footer);
-        frame.Fill(new RectI(0, 0, Width, Header), 0xFF3730A3);
-        for (int x = 0; x < Width; x += 20) frame.Fill(new RectI(x, 10, 8, 20), 0xFFFFFFFF);
+        frame.Fill(new RectI(0, 0, Width, Header), Argb.Indigo);
+        for (int x = 0; x < Width; x += 20) frame.Fill(new RectI(x, 10, 8, 20), Argb.White);
         frame.Blit(Page.Rows(offset, offset + View), 0, Header);
-        frame.Fill(new RectI(0, Header + View, Width, Footer), 0xFF8A1538);
-        frame.Fill(new RectI(20, Header + View + 10, 60, 10), 0xFFFFFFFF);
+        frame.Fill(new RectI(0, Header + View, Width, Footer), Argb.Maroon);
+        frame.Fill(new RectI(20, Header + View + 10, 60, 10), Argb.White);
         return frame;
     }
 
@@ -62,7 +63,7 @@ public class StitcherTests
     {
         var stitcher = Stitched(0, 100);
         var caret = Frame(100);
-        caret.Fill(new RectI(60, Header + 50, 2, 14), 0xFF111111);
+        caret.Fill(new RectI(60, Header + 50, 2, 14), Argb.Black);
 
         Assert.Equal(StitchOutcome.NothingNew, stitcher.Add(Frame(100)));
         Assert.Equal(StitchOutcome.NothingNew, stitcher.Add(caret));
