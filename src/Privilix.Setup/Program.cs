@@ -35,11 +35,14 @@ internal static class Program
         };
 
         var run = new MsiRun { LogPath = Path.Combine(Payload.TempFolder, "install.log") };
-        run.Progress += (value, step) => window.Dispatcher.BeginInvoke(() =>
+        // Both the copy out of the setup file and the installer report through here; an empty step
+        // leaves the status line as it is.
+        void Show(double value, string step) => window.Dispatcher.BeginInvoke(() =>
         {
             bar.Value = value;
             if (step.Length > 0) status.Text = step;
         });
+        run.Progress += Show;
         bool running = false;
         window.Closing += (_, e) =>
         {
@@ -52,7 +55,7 @@ internal static class Program
         {
             var handle = new WindowInteropHelper(window).Handle;
             running = true;
-            status.Text = await Task.Run(() => Install(run, handle, args, value => window.Dispatcher.BeginInvoke(() => bar.Value = value)));
+            status.Text = await Task.Run(() => Install(run, handle, args, value => Show(value, "")));
             running = false;
         };
         app.Run(window);
